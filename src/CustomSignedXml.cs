@@ -1,4 +1,5 @@
 using System.Xml;
+using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 
 namespace LorvoNia
@@ -19,13 +20,18 @@ namespace LorvoNia
 
         public override XmlElement GetIdElement(XmlDocument document, string idValue)
         {
+            XmlElement found = null;
             foreach (XmlNode node in document.SelectNodes("//*[@Id]"))
             {
                 XmlElement element = node as XmlElement;
                 if (element != null && element.GetAttribute("Id") == idValue)
-                    return element;
+                {
+                    if (found != null)
+                        throw new CryptographicException("Malformed reference element.");
+                    found = element;
+                }
             }
-            return null;
+            return found;
         }
     }
 

@@ -146,7 +146,7 @@ namespace LorvoNia.Keys
         {
             _Agreement.Init(PrivateKey);
             Org.BouncyCastle.Math.BigInteger key = _Agreement.CalculateAgreement(PublicKey);
-            byte[] keyBytes = key.ToByteArrayUnsigned();
+            byte[] keyBytes = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(GeneratorUtilities.GetKeyGenerator(_AlgorithmOid).DefaultStrength / 8, key);
             return keyBytes;
         }
     }

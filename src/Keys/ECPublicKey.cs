@@ -139,7 +139,8 @@ namespace LorvoNia.Keys
                             throw new ArgumentException("Invalid NamedCurve OId");
 
                     CurveOId = attributeUri.Substring("urn:oid:".Length);
-                    TeleTrusTNamedCurves.GetName(new DerObjectIdentifier(CurveOId));
+                    if (TeleTrusTNamedCurves.GetName(new DerObjectIdentifier(CurveOId)) == null)
+                        throw new ArgumentException("Invalid NamedCurve OId");
                 }
                 else if(element.Name == "PublicKey")
                 {
@@ -191,7 +192,7 @@ namespace LorvoNia.Keys
                     && Y.SequenceEqual(other.Y)
                     && CurveOId == other.CurveOId
                     && Id == other.Id
-                    && Signer.Equals(other.Signer);
+                    && Equals(Signer, other.Signer);
             }
             else
             {

@@ -52,6 +52,7 @@ namespace LorvoNia.Tests
             Assert.Equal(original.Y, loaded.Y);
             Assert.Equal(original.CurveOId, loaded.CurveOId);
             Assert.Equal(signer, loaded.Signer);
+            Assert.False(original.Equals(loaded));
             original.Signer = signer;
             Assert.True(original.Equals(loaded));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 using Xunit;
@@ -25,6 +26,17 @@ namespace LorvoNia.Tests
 
             document.GetElementsByTagName("Value")[0].InnerText = "43";
             Assert.False(XMLSigner.VerifyXMLSignature(document.DocumentElement, signature));
+        }
+
+        [Fact]
+        public void VerificationRefusesDuplicateId()
+        {
+            XmlDocument document = new XmlDocument();
+            document.LoadXml("<Message><Data Id=\"data1\"><Value>42</Value></Data></Message>");
+            XmlElement signature = XMLSigner.GenerateXMLSignature(document, "data1", TestCertificates.Create("Signer"));
+            document.DocumentElement.AppendChild(document.DocumentElement.FirstChild.CloneNode(true));
+
+            Assert.Throws<CryptographicException>(() => XMLSigner.VerifyXMLSignature(document.DocumentElement, signature));
         }
 
         [Fact]
