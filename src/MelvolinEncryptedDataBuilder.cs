@@ -25,10 +25,7 @@ namespace LorvoNia
 
         public static byte[] BuildEncryptedDataAes256Cbc(byte[] EncryptedContent, byte[] IV, long KeyIdentifier)
         {
-            byte[] keyIdentifierBytes = null;
-            keyIdentifierBytes = LongToBytes(KeyIdentifier);
-
-            return BuildEncryptedData(NistObjectIdentifiers.IdAes256Cbc.Id, EncryptedContent, IV, keyIdentifierBytes);
+            return BuildEncryptedData(NistObjectIdentifiers.IdAes256Cbc.Id, EncryptedContent, IV, LongToBytes(KeyIdentifier));
         }
 
         public static byte[] BuildEncryptedDataAes256Cbc(byte[] EncryptedContent, byte[] IV, byte[] KeyIdentifier)

@@ -21,9 +21,8 @@ namespace LorvoNia
             if (!(SignerCertificate.PrivateKey is RSA))
                 throw new ArgumentException("Signer certificates private key must be RSA");
 
-            RSA rsa = SignerCertificate.PrivateKey as RSA;
             CustomSignedXml signedXml = new CustomSignedXml(Xml);
-            signedXml.SigningKey = rsa;
+            signedXml.SigningKey = SignerCertificate.PrivateKey;
 
             Reference rSigned = new Reference();
             rSigned.Uri = "#" + ElementId;
@@ -41,9 +40,7 @@ namespace LorvoNia
 
 
 
-            XmlElement signed = signedXml.GetXml();
-
-            return signed;
+            return signedXml.GetXml();
         }
 
         public static bool VerifyXMLSignature(XmlDocument Document, XmlElement SignatureElement, ref X509Certificate2 Certificate)

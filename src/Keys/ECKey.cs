@@ -68,9 +68,7 @@ namespace LorvoNia.Keys
 
             _CurveOId = gen.CurveOId;
 
-            byte[] key = agreement.GetKey(_KeyPair.Private, param);
-
-            return key;
+            return agreement.GetKey(_KeyPair.Private, param);
         }
         #endregion
 
@@ -146,8 +144,7 @@ namespace LorvoNia.Keys
         {
             _Agreement.Init(PrivateKey);
             Org.BouncyCastle.Math.BigInteger key = _Agreement.CalculateAgreement(PublicKey);
-            byte[] keyBytes = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(GeneratorUtilities.GetKeyGenerator(_AlgorithmOid).DefaultStrength / 8, key);
-            return keyBytes;
+            return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(GeneratorUtilities.GetKeyGenerator(_AlgorithmOid).DefaultStrength / 8, key);
         }
     }
 
@@ -213,9 +210,7 @@ namespace LorvoNia.Keys
             ECKeyPairGenerator gen = new ECKeyPairGenerator();
             gen.Init(new ECKeyGenerationParameters(domain, new SecureRandom()));
 
-            AsymmetricCipherKeyPair key = gen.GenerateKeyPair();
-
-            return key;
+            return gen.GenerateKeyPair();
         }
 
         public ECPublicKeyParameters CreateECPublicKeyParameters()
@@ -226,9 +221,7 @@ namespace LorvoNia.Keys
             ECFieldElement y = Curve.Curve.FromBigInteger(new BigInteger(1, Y));
 
             FpPoint point = new FpPoint(Curve.Curve, x, y);
-            ECPublicKeyParameters publicKeyParam = new ECPublicKeyParameters(point, domain);
-
-            return publicKeyParam;
+            return new ECPublicKeyParameters(point, domain);
         }
     }
 
