@@ -35,7 +35,7 @@ namespace LorvoNia
             keyInfo.AddClause(new KeyInfoX509Data(SignerCertificate, X509IncludeOption.EndCertOnly));
             signedXml.KeyInfo = keyInfo;
 
-            signedXml.SignedInfo.CanonicalizationMethod = "http://www.w3.org/2001/10/xml-exc-c14n#WithComments";
+            signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NWithCommentsTransformUrl;
             signedXml.ComputeSignature();
 
 

@@ -6,6 +6,7 @@ using Org.BouncyCastle.Crypto.Agreement;
 
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Asn1.TeleTrust;
@@ -106,7 +107,7 @@ namespace LorvoNia.Keys
             }
         }
 
-        internal ECKeyAgreement() : this("2.16.840.1.101.3.4.1.42",DigestUtilities.GetDigest("SHA256")){ }//AES 256
+        internal ECKeyAgreement() : this(NistObjectIdentifiers.IdAes256Cbc.Id,DigestUtilities.GetDigest("SHA256")){ }
 
         /// <summary>
         /// Create key agreement object with SHA256 as hash algorithm
@@ -118,7 +119,7 @@ namespace LorvoNia.Keys
         /// Create key agreement object with AES256 as algorithm
         /// </summary>
         /// <param name="Digest">Hash instance to use when generating keys</param>
-        internal ECKeyAgreement(IDigest Digest) : this("2.16.840.1.101.3.4.1.42",Digest) { }//AES 256
+        internal ECKeyAgreement(IDigest Digest) : this(NistObjectIdentifiers.IdAes256Cbc.Id,Digest) { }
 
         /// <summary>
         ///  Create key agreement object with explicit algorithm and hash
