@@ -87,10 +87,10 @@ namespace LorvoNia
         {
            
             DerObjectIdentifier encryptedContentType = CmsObjectIdentifiers.Data;
-            Asn1OctetString ecodedContent = new DerOctetString(EncryptedContent);
+            Asn1OctetString encodedContent = new DerOctetString(EncryptedContent);
             AlgorithmIdentifier encryptionAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier(AlgorithmIdentifier), new DerOctetString(IV));
            
-            EncryptedContentInfo encryptedContentInfo = new EncryptedContentInfo(encryptedContentType, encryptionAlgorithm, ecodedContent);
+            EncryptedContentInfo encryptedContentInfo = new EncryptedContentInfo(encryptedContentType, encryptionAlgorithm, encodedContent);
 
             EncryptedData encryptedData = new EncryptedData(encryptedContentInfo, UnprotectedAttrs);
             ContentInfo contentInfo = new ContentInfo(CmsObjectIdentifiers.EncryptedData, encryptedData.ToAsn1Object());
